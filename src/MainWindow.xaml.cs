@@ -20,6 +20,7 @@ namespace DuplicatePhotoRemover
         {
             InitializeComponent();
             this.frameMain.Content = this.pMain;
+            Globals._report = Report;
         }
          
         private void AddMessage(string txt)
@@ -29,6 +30,7 @@ namespace DuplicatePhotoRemover
         }
         void Report(string txt)
         {
+            Globals.logger.Append(txt);
             // Invoke is synchronous, so a worker thread waits until the text is added on the UI
             // thread.
             this.Dispatcher.Invoke(() =>
