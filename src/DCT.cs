@@ -175,6 +175,9 @@ namespace DuplicatePhotoRemover
                 // The native call fills slots 0 to cntFolders-1. Cached entries then fill the
                 // slots after them.
                 CreateHashesMeta(folders, hashes, latitudes, longitudes, altitudes, dates, cntFolders);
+                // Cancellation is checked before anything is cached, because the slots that the
+                // native call never reached still hold 0. Stopping it early goes through Cancel.
+                cancellation.ThrowIfCancellationRequested();
                 UInt64 k = cntFolders;
                 foreach (string it in fp.Item1)
                 {
@@ -208,9 +211,6 @@ namespace DuplicatePhotoRemover
                     files.Add(it);
                 }
 
-                // Cancellation is only checked after hashing and caching are done. Stopping the
-                // native work early goes through Cancel.
-                cancellation.ThrowIfCancellationRequested();
                 return;
             }
             var folders1 = files.ToArray();
