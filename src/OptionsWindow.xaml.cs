@@ -120,6 +120,7 @@ namespace DuplicatePhotoRemover
                 var val = Globals.options.ruleMarks[ind];
                 Globals.options.ruleMarks[ind] = Globals.options.ruleMarks[ind - 1];
                 Globals.options.ruleMarks[ind - 1] = val;
+                Globals.options.isModified = true;
                 // Keeps the moved rule selected so repeated clicks keep moving it.
                 listViewRules.SelectedIndex = ind - 1;
                 _ = listViewRules.Focus();
@@ -135,6 +136,7 @@ namespace DuplicatePhotoRemover
                 var val = Globals.options.ruleMarks[ind];
                 Globals.options.ruleMarks[ind] = Globals.options.ruleMarks[ind + 1];
                 Globals.options.ruleMarks[ind + 1] = val;
+                Globals.options.isModified = true;
                 listViewRules.SelectedIndex = ind + 1;
             }
         }
