@@ -15,6 +15,7 @@
 #include <cstdio>
 #include <ctime>
 #include <locale>
+#include <new>
 #include <string>
 #include <vector>
 
@@ -93,26 +94,30 @@ static std::vector<unsigned char> ReadAll(const char16_t* path)
     return data;
 }
 
-// Averages each value with its neighbours up to 3 steps away along one direction, over the
-// neighbours inside the picture. Run along rows and then columns it is the 7x7 mean filter.
-static std::vector<double> Mean7(const std::vector<double>& src, int length, int lines, int step, int lineStep)
+// Averages each value in place with its neighbours up to 3 steps away along one direction, over
+// the neighbours inside the picture. Run along rows and then columns it is the 7x7 mean filter.
+static void Mean7(std::vector<float>& values, int length, int lines, int step, int lineStep)
 {
-    std::vector<double> dst(src.size());
-    for (int line = 0; line < lines; line++)
+    std::vector<float> line(length);
+    for (int l = 0; l < lines; l++)
     {
+        float* start = &values[(size_t)l * lineStep];
+        for (int i = 0; i < length; i++)
+        {
+            line[i] = start[(size_t)i * step];
+        }
         for (int i = 0; i < length; i++)
         {
             int from = std::max(0, i - 3);
             int to = std::min(length - 1, i + 3);
-            double sum = 0;
+            float sum = 0;
             for (int k = from; k <= to; k++)
             {
-                sum += src[line * lineStep + k * step];
+                sum += line[k];
             }
-            dst[line * lineStep + i * step] = sum / (to - from + 1);
+            start[(size_t)i * step] = sum / (to - from + 1);
         }
     }
-    return dst;
 }
 
 // Grey levels, the 7x7 mean filter, 32x32, the DCT, then one bit for each coefficient of the 8x8
@@ -125,13 +130,14 @@ static bool Fingerprint(const std::vector<unsigned char>& data, uint64_t& hash)
     {
         return false;
     }
-    std::vector<double> grey((size_t)w * h);
+    std::vector<float> grey((size_t)w * h);
     for (size_t i = 0; i < grey.size(); i++)
     {
-        grey[i] = 0.299 * pixels[i * 3] + 0.587 * pixels[i * 3 + 1] + 0.114 * pixels[i * 3 + 2];
+        grey[i] = 0.299f * pixels[i * 3] + 0.587f * pixels[i * 3 + 1] + 0.114f * pixels[i * 3 + 2];
     }
     stbi_image_free(pixels);
-    grey = Mean7(Mean7(grey, w, h, 1, w), h, w, w, 1);
+    Mean7(grey, w, h, 1, w);
+    Mean7(grey, h, w, w, 1);
 
     // Each of the 32x32 cells is the mean of the block of pixels it covers.
     double small[N][N];
@@ -267,11 +273,19 @@ static BOOL32 Run(const char16_t** items, uint64_t* hashes, double* latitudes, d
         {
             return 0;
         }
-        std::vector<unsigned char> data = ReadAll(items[i]);
-        Fingerprint(data, hashes[i]);
-        if (latitudes != nullptr && !data.empty())
+        try
         {
-            ReadMeta(data, latitudes[i], longitudes[i], altitudes[i], dates[i]);
+            std::vector<unsigned char> data = ReadAll(items[i]);
+            Fingerprint(data, hashes[i]);
+            if (latitudes != nullptr && !data.empty())
+            {
+                ReadMeta(data, latitudes[i], longitudes[i], altitudes[i], dates[i]);
+            }
+        }
+        catch (const std::bad_alloc&)
+        {
+            // A picture too large for memory keeps the values it had; no exception may leave
+            // this library.
         }
         currentValue++;
     }
