@@ -161,7 +161,7 @@ static bool Fingerprint(const std::vector<unsigned char>& data, uint64_t& hash)
 
     // The DCT is C * small * C^T, of which only rows and columns 1 to 8 are needed.
     double rows[N][N];
-    for (int u = 0; u < N; u++)
+    for (int u = 1; u <= 8; u++)
     {
         for (int x = 0; x < N; x++)
         {
@@ -199,11 +199,11 @@ static bool Fingerprint(const std::vector<unsigned char>& data, uint64_t& hash)
     return true;
 }
 
-// Reads count rationals of a tag into values; false when the tag is missing or shorter. libexif
-// names the GPS tags as plain numbers, so tag is an int.
-static bool Rationals(ExifData* exif, ExifIfd ifd, int tag, double* values, unsigned count)
+// Reads count rationals of a GPS tag into values; false when the tag is missing or shorter.
+// libexif names the GPS tags as plain numbers, so tag is an int.
+static bool Rationals(ExifData* exif, int tag, double* values, unsigned count)
 {
-    ExifEntry* entry = exif_content_get_entry(exif->ifd[ifd], (ExifTag)tag);
+    ExifEntry* entry = exif_content_get_entry(exif->ifd[EXIF_IFD_GPS], (ExifTag)tag);
     if (entry == nullptr || entry->format != EXIF_FORMAT_RATIONAL || entry->components < count)
     {
         return false;
@@ -224,6 +224,17 @@ static unsigned char Ref(ExifData* exif, int tag)
     return entry == nullptr || entry->size == 0 ? 0 : entry->data[0];
 }
 
+// Degrees, minutes and seconds as signed decimal degrees, negative where the reference tag holds
+// negativeRef ('S' or 'W'). Without the tag, value keeps what it had.
+static void Degrees(ExifData* exif, int tag, int refTag, char negativeRef, double& value)
+{
+    double v[3];
+    if (Rationals(exif, tag, v, 3))
+    {
+        value = (v[0] + v[1] / 60 + v[2] / 3600) * (Ref(exif, refTag) == negativeRef ? -1 : 1);
+    }
+}
+
 // Fills in only what the EXIF data holds, so the other values keep what the caller put there.
 static void ReadMeta(const std::vector<unsigned char>& data, double& latitude, double& longitude, double& altitude, uint64_t& date)
 {
@@ -231,18 +242,12 @@ static void ReadMeta(const std::vector<unsigned char>& data, double& latitude, d
     // Following the specification would add missing tags with made-up values.
     exif_data_unset_option(exif, EXIF_DATA_OPTION_FOLLOW_SPECIFICATION);
     exif_data_load_data(exif, data.data(), (unsigned)data.size());
-    double v[3];
-    if (Rationals(exif, EXIF_IFD_GPS, EXIF_TAG_GPS_LATITUDE, v, 3))
+    Degrees(exif, EXIF_TAG_GPS_LATITUDE, EXIF_TAG_GPS_LATITUDE_REF, 'S', latitude);
+    Degrees(exif, EXIF_TAG_GPS_LONGITUDE, EXIF_TAG_GPS_LONGITUDE_REF, 'W', longitude);
+    double metres;
+    if (Rationals(exif, EXIF_TAG_GPS_ALTITUDE, &metres, 1))
     {
-        latitude = (v[0] + v[1] / 60 + v[2] / 3600) * (Ref(exif, EXIF_TAG_GPS_LATITUDE_REF) == 'S' ? -1 : 1);
-    }
-    if (Rationals(exif, EXIF_IFD_GPS, EXIF_TAG_GPS_LONGITUDE, v, 3))
-    {
-        longitude = (v[0] + v[1] / 60 + v[2] / 3600) * (Ref(exif, EXIF_TAG_GPS_LONGITUDE_REF) == 'W' ? -1 : 1);
-    }
-    if (Rationals(exif, EXIF_IFD_GPS, EXIF_TAG_GPS_ALTITUDE, v, 1))
-    {
-        altitude = v[0] * (Ref(exif, EXIF_TAG_GPS_ALTITUDE_REF) == 1 ? -1 : 1);
+        altitude = metres * (Ref(exif, EXIF_TAG_GPS_ALTITUDE_REF) == 1 ? -1 : 1);
     }
     // "YYYY:MM:DD HH:MM:SS" becomes seconds since 1970, read as UTC.
     ExifEntry* entry = exif_content_get_entry(exif->ifd[EXIF_IFD_EXIF], EXIF_TAG_DATE_TIME_ORIGINAL);
