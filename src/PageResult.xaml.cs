@@ -37,7 +37,7 @@ namespace DuplicatePhotoRemover
             var timeDist  = ints[Globals.options.timeInterval];
 
             // Index 0 switches the place limit off, so GPS data is not consulted.
-            ulong[] chars = { 0, 10, 50, 20, 10, 5, 2, 1 };
+            ulong[] chars = { 0, 100, 50, 20, 10, 5, 2, 1 };
             var gpsDist = chars[Globals.options.GPSdistance];
 
             var pairs = new List<PairsT>();
