@@ -87,8 +87,8 @@ namespace DuplicatePhotoRemover
                 {
                     foreach (string subDir in Directory.EnumerateDirectories(path))
                     {
-                        // Cancellation raises OperationCanceledException, which the IOException
-                        // handlers do not catch, so it ends the whole scan.
+                        // Cancellation raises OperationCanceledException, which these handlers do
+                        // not catch, so it ends the whole scan.
                         cancellationToken.ThrowIfCancellationRequested();
                         // Any subfolder whose path contains "$" is skipped, along with everything
                         // under it.
@@ -98,7 +98,7 @@ namespace DuplicatePhotoRemover
                         }
                     }
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     Globals.Report(String.Format("exception folder: {0}", path));
                 }
@@ -117,7 +117,7 @@ namespace DuplicatePhotoRemover
                         }
                     }
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     Globals.Report(String.Format("exception files folder: {0}", path));
                 }

@@ -58,7 +58,7 @@ namespace DuplicatePhotoRemover.Tests
         }
 
         [Fact]
-        public void GetAllFilesInFoldersTakesKnownExtensionsOfAnyCaseAboveTheMinimumSizeOutsideDollarFolders()
+        public void GetAllFilesInFoldersTakesKnownExtensionsOfAnyCaseAboveTheMinimumSizeOutsideDollarAndUnreadableFolders()
         {
             Globals.options.minFileSize = 10;
             Folders.WriteBytes(Path.Combine(folder, "upper.JPG"), 11);
@@ -66,6 +66,7 @@ namespace DuplicatePhotoRemover.Tests
             Folders.WriteBytes(Path.Combine(folder, "notes.txt"), 11);
             Folders.WriteBytes(Path.Combine(folder, "sub", "deep.png"), 11);
             Folders.WriteBytes(Path.Combine(folder, "$Recycle", "hidden.jpg"), 11);
+            Folders.MakeUnreadable(Path.Combine(folder, "locked"));
 
             var found = DCT.GetAllFilesInFolders(new[] { folder }, CancellationToken.None);
 
