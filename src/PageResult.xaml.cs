@@ -85,8 +85,9 @@ namespace DuplicatePhotoRemover
                 Globals.Report(ex.ToString());
             }
             // Pairs are merged into groups. Each index maps to the set it joined: the left file's
-            // set if it has one, else the right file's, else a new set holding both. For example,
-            // pairs (1,2) and (2,3) give one set {1,2,3}, and all three keys point to it.
+            // set if it has one, else the right file's, else a new set holding both. When both have
+            // sets, the right file's set is merged into the left's. For example, pairs (1,2) and
+            // (2,3) give one set {1,2,3}, and all three keys point to it.
             var indexGroup = new Dictionary<int, HashSet<int>>();
             for (var i = 0; i < pairs.Count; i++)
             {
@@ -95,8 +96,12 @@ namespace DuplicatePhotoRemover
                 if (indexGroup.ContainsKey(pair.left))
                 {
                     hash = indexGroup[pair.left];
-                    hash.Add(pair.right);
-                    indexGroup[pair.right] = hash;
+                    var other = indexGroup.ContainsKey(pair.right) ? indexGroup[pair.right] : new HashSet<int>() { pair.right };
+                    foreach (var index in other.ToArray())
+                    {
+                        hash.Add(index);
+                        indexGroup[index] = hash;
+                    }
                     continue;
                 }
                 if (indexGroup.ContainsKey(pair.right))
