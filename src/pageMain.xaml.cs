@@ -42,6 +42,7 @@ namespace DuplicatePhotoRemover {
                     iscancel = true;
                 } else {
                     Globals.Report(err.ToString());
+                    iscancel = true;
                 }
             }
             // The Cancel button is hidden only after the source is nulled, and both steps run on
@@ -51,8 +52,8 @@ namespace DuplicatePhotoRemover {
             GC.Collect();
             panelCancel.Visibility = Visibility.Hidden;
             buttonStart.IsEnabled = true;
-            // A cancelled run clears DCT. Otherwise the results page replaces this one in the main
-            // window's frame.
+            // A cancelled or failed run clears DCT. Otherwise the results page replaces this one in
+            // the main window's frame.
             if (iscancel) {
                 DCT.Clear();
             } else {
@@ -107,9 +108,13 @@ namespace DuplicatePhotoRemover {
             { Interval = TimeSpan.FromMilliseconds(100) };
             timer.Tick += new EventHandler(ProgressShow);
             timer.Start();
-            DCT.CreateHashes(token);
-            sw.Stop();
-            timer.Stop();
+            try {
+                DCT.CreateHashes(token);
+            } finally {
+                // A cancelled or failed run stops its timer too.
+                sw.Stop();
+                timer.Stop();
+            }
             // Integer division gives whole seconds, so 2999 ms reports 2.
             Globals.Report("time=" + sw.ElapsedMilliseconds / 1000);
         }
