@@ -264,9 +264,11 @@ namespace DuplicatePhotoRemover
                     fileNameShort = Path.GetFileName(fileName);
                     var fi = new FileInfo(fileName);
                     fileSize = fi.Length;
+                    // OnLoad reads the picture at once and closes the file, so a file deleted
+                    // later is not held open.
                     var bitmapFrame = BitmapDecoder.Create(new Uri(fileName),
                         BitmapCreateOptions.PreservePixelFormat,
-                        BitmapCacheOption.Default).Frames[0];
+                        BitmapCacheOption.OnLoad).Frames[0];
                     pixelHeight = bitmapFrame.PixelHeight;
                     pixelWidth = bitmapFrame.PixelWidth;
                     dpiX = bitmapFrame.DpiX;
