@@ -490,19 +490,21 @@ namespace DuplicatePhotoRemover
                                     else
                                         Copyright.val++;
                                 }
-                                delCount++;
-                                listDel.Add(fileItem.fileName);
-                                // listFile is bound to the UI, so it may only be changed on the
-                                // dispatcher thread.
-                                Dispatcher.Invoke(new Action(() => group.listFile.Remove(fileItem)));
                                 try
                                 {
                                     // Files go to the recycle bin, so they can be restored. The
                                     // shell shows only error dialogs, with no confirmation.
                                     FileSystem.DeleteFile(fileItem.fileName, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                                    // Only a deleted file is counted and leaves the list. listFile
+                                    // is bound to the UI, so it may only be changed on the
+                                    // dispatcher thread.
+                                    delCount++;
+                                    listDel.Add(fileItem.fileName);
+                                    Dispatcher.Invoke(new Action(() => group.listFile.Remove(fileItem)));
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    Globals.Report(ex.ToString());
                                 }
                             }
                         }
