@@ -238,7 +238,7 @@ namespace DuplicatePhotoRemover
             string folder = Path.GetDirectoryName(fname);
             string smd = Path.Combine(folder, sfn + ".dat");
             // This read is outside the try, so a missing .sdat file throws to the caller, while
-            // any error on the .dat file is swallowed below.
+            // any error on the .dat file is reported below.
             string sjs = File.ReadAllText(Path.Combine(folder, sfn + ".sdat"));
             try
             {
@@ -278,8 +278,9 @@ namespace DuplicatePhotoRemover
                     hashes = hs.ToArray();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Globals.Report(ex.ToString());
             }
         }
     }

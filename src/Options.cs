@@ -274,8 +274,9 @@ public class Options : INotifyPropertyChanged
 
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                Globals.Report(ex.ToString());
             }
         }
 
