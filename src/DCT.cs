@@ -34,8 +34,8 @@ namespace DuplicatePhotoRemover
 
         public static string[] extensions = new string[] { "jpg", "jpeg", "png", "gif" };
         public static List<string> files = new List<string>();
-        public static bool IsUseCashe = true;
-        public static Cache<Tuple<UInt64, Double, Double, Double, UInt64>> cahe = new Cache<Tuple<UInt64, Double, Double, Double, UInt64>>();
+        public static bool IsUseCache = true;
+        public static Cache<Tuple<UInt64, Double, Double, Double, UInt64>> cache = new Cache<Tuple<UInt64, Double, Double, Double, UInt64>>();
 
         public static UInt64[] hashes = null;
         public static Double[] altitudes = null;
@@ -47,22 +47,21 @@ namespace DuplicatePhotoRemover
         {
             return ph_hamming_distance(left, right);
         }
-        public static UInt64 Distance1(UInt64 left, UInt64 right)
+        public static UInt64 HammingDistance(UInt64 left, UInt64 right)
         {
             // Counts the bits that differ between two fingerprints by summing bit counts in ever
             // wider groups, so the result lies from 0 to 64. Example: 0b1011 and 0b0001 differ in
             // two bits and give 2.
-            UInt64 np1 = left ^ right;
-            np1 = np1 - ((np1 >> 1) & 0x5555555555555555UL);
-            const UInt64 np2 = 0x3333333333333333UL;
-            np1 = (np1 & np2) + ((np1 >> 2) & np2);
-            np1 = (np1 + (np1 >> 4)) & 0x0f0f0f0f0f0f0f0f;
-            const UInt64 np3 = 0x0101010101010101L;
-            const UInt32 np4 = 56;
+            UInt64 bits = left ^ right;
+            bits = bits - ((bits >> 1) & 0x5555555555555555UL);
+            const UInt64 pairMask = 0x3333333333333333UL;
+            bits = (bits & pairMask) + ((bits >> 2) & pairMask);
+            bits = (bits + (bits >> 4)) & 0x0f0f0f0f0f0f0f0f;
+            const UInt64 byteOnes = 0x0101010101010101L;
             // The multiply adds the eight per-byte counts into the top byte, and the shift by 56
             // brings that sum down.
-            np1 = (np1 * np3) >> (int)np4;
-            return np1;
+            bits = (bits * byteOnes) >> 56;
+            return bits;
         }
 
         /// <summary>
@@ -72,7 +71,7 @@ namespace DuplicatePhotoRemover
         /// </summary>
         public static List<string> GetAllFilesInFolders(IEnumerable<string> lFolders, CancellationToken cancellationToken)
         {
-            Int32 kb1k = Globals.options.minFileSize;
+            Int32 minFileSize = Globals.options.minFileSize;
             files = files.Distinct().ToList();
             HashSet<string> exts = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
             foreach (string it in DCT.extensions)
@@ -111,7 +110,7 @@ namespace DuplicatePhotoRemover
                         FileInfo fi = new FileInfo(file);
                         // The extension match ignores case. The size must be strictly greater than
                         // the minimum, so a file exactly at the limit is left out.
-                        if (exts.Contains(fi.Extension) && fi.Length > kb1k)
+                        if (exts.Contains(fi.Extension) && fi.Length > minFileSize)
                         {
                             files.Add(file);
                         }
@@ -165,24 +164,24 @@ namespace DuplicatePhotoRemover
             // Init must come before the native call, which writes into these arrays.
             Init();
             ph_dct_matrix_init();
-            if (DCT.IsUseCashe)
+            if (DCT.IsUseCache)
             {
                 // Item2 holds paths to hash now and Item1 holds cached paths. Together they must
                 // number files.Count, or the indexing below runs past the arrays.
-                var fp = cahe.DivideKeys(files);
-                var folders = fp.Item2.ToArray();
-                UInt64 cntFolders = (UInt64)folders.Length;
-                // The native call fills slots 0 to cntFolders-1. Cached entries then fill the
+                var divided = cache.DivideKeys(files);
+                var newPaths = divided.Item2.ToArray();
+                UInt64 newCount = (UInt64)newPaths.Length;
+                // The native call fills slots 0 to newCount-1. Cached entries then fill the
                 // slots after them.
-                CreateHashesMeta(folders, hashes, latitudes, longitudes, altitudes, dates, cntFolders);
+                CreateHashesMeta(newPaths, hashes, latitudes, longitudes, altitudes, dates, newCount);
                 // Cancellation is checked before anything is cached, because the slots that the
                 // native call never reached still hold 0. Stopping it early goes through Cancel.
                 cancellation.ThrowIfCancellationRequested();
-                UInt64 k = cntFolders;
-                foreach (string it in fp.Item1)
+                UInt64 k = newCount;
+                foreach (string it in divided.Item1)
                 {
                     Tuple<UInt64, Double, Double, Double, UInt64> res;
-                    if (cahe.TryGet(it, out res))
+                    if (cache.TryGet(it, out res))
                     {
                         hashes[k] = res.Item1;
                         latitudes[k] = res.Item2;
@@ -194,29 +193,29 @@ namespace DuplicatePhotoRemover
                     // with their paths. A missed slot keeps its Init values.
                     k++;
                 }
-                for (int i = 0; i < folders.Length; i++)
+                for (int i = 0; i < newPaths.Length; i++)
                 {
                     var item = Tuple.Create(hashes[i], latitudes[i], longitudes[i], altitudes[i], dates[i]);
-                    cahe.Set(folders[i], item);
+                    cache.Set(newPaths[i], item);
                 }
                 // Rebuilds files in the same order as the arrays, new paths first and cached ones
                 // after, so the indices still match.
                 files.Clear();
-                foreach (string it in fp.Item2)
+                foreach (string it in divided.Item2)
                 {
                     files.Add(it);
                 }
-                foreach (string it in fp.Item1)
+                foreach (string it in divided.Item1)
                 {
                     files.Add(it);
                 }
 
                 return;
             }
-            var folders1 = files.ToArray();
+            var allPaths = files.ToArray();
             {
-                UInt64 cntFolders1 = (UInt64)folders1.Length;
-                CreateHashesMeta(folders1, hashes, latitudes, longitudes, altitudes, dates, cntFolders1);
+                UInt64 allCount = (UInt64)allPaths.Length;
+                CreateHashesMeta(allPaths, hashes, latitudes, longitudes, altitudes, dates, allCount);
                 cancellation.ThrowIfCancellationRequested();
             }
         }

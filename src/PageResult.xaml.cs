@@ -49,7 +49,7 @@ namespace DuplicatePhotoRemover
                     // itself.
                     for (var j = i + 1; j < DCT.files.Count; j++)
                     {
-                        var dist = DCT.Distance1(DCT.hashes[i], DCT.hashes[j]);
+                        var dist = DCT.HammingDistance(DCT.hashes[i], DCT.hashes[j]);
                         if (dist <= dist1)
                         {
                             // similar

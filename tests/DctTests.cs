@@ -14,7 +14,7 @@ namespace DuplicatePhotoRemover.Tests
         public DctTests()
         {
             Globals.options = new Options(Path.Combine(folder, "options.xml"));
-            DCT.cahe = new Cache<Tuple<UInt64, Double, Double, Double, UInt64>>();
+            DCT.cache = new Cache<Tuple<UInt64, Double, Double, Double, UInt64>>();
             DCT.Clear();
         }
 
@@ -102,10 +102,10 @@ namespace DuplicatePhotoRemover.Tests
             Search(CopyPictures());
 
             UInt64 photo = DCT.hashes[Index("photo.jpg")];
-            Assert.InRange(DCT.Distance1(photo, DCT.hashes[Index("photo_small.jpg")]), 0UL, 5UL);
+            Assert.InRange(DCT.HammingDistance(photo, DCT.hashes[Index("photo_small.jpg")]), 0UL, 5UL);
             UInt64 other = DCT.hashes[Index("other.png")];
-            Assert.InRange(DCT.Distance1(photo, other), 16UL, 64UL);
-            Assert.Equal(DCT.Distance1(photo, other), DCT.Distance(photo, other));
+            Assert.InRange(DCT.HammingDistance(photo, other), 16UL, 64UL);
+            Assert.Equal(DCT.HammingDistance(photo, other), DCT.Distance(photo, other));
         }
 
         [Fact]
@@ -152,7 +152,7 @@ namespace DuplicatePhotoRemover.Tests
             Assert.Throws<OperationCanceledException>(() => Search(CopyPictures(), new CancellationTokenSource()));
 
             Assert.Equal(4, DCT.files.Count);
-            Assert.Empty(DCT.cahe.DivideKeys(DCT.files).Item1);
+            Assert.Empty(DCT.cache.DivideKeys(DCT.files).Item1);
         }
     }
 }
