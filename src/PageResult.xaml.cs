@@ -28,17 +28,17 @@ namespace DuplicatePhotoRemover
         private void FindSimilar()
         {
             // Largest hash distance still counted as similar. The comparison includes this value.
-            var dist1     = (ulong)Globals.options.matchingLevel;
+            var maxDistance = (ulong)Globals.options.matchingLevel;
             const ulong h = 60 * 60;
             const ulong m = 60;
             // The option is an index into this table of seconds. Index 0 switches the time limit
             // off, and index 6 allows 3600 seconds (one hour) between shots.
-            ulong[] ints  = { 0, h * 24, h * 12, h * 6, h * 3, h * 2, h, m * 30, m * 10, m * 5, m * 2, m, 30, 10, 5, 3, 2, 1 };
-            var timeDist  = ints[Globals.options.timeInterval];
+            ulong[] intervals = { 0, h * 24, h * 12, h * 6, h * 3, h * 2, h, m * 30, m * 10, m * 5, m * 2, m, 30, 10, 5, 3, 2, 1 };
+            var timeDist = intervals[Globals.options.timeInterval];
 
             // Index 0 switches the place limit off, so GPS data is not consulted.
-            ulong[] chars = { 0, 100, 50, 20, 10, 5, 2, 1 };
-            var gpsDist = chars[Globals.options.GPSdistance];
+            ulong[] distances = { 0, 100, 50, 20, 10, 5, 2, 1 };
+            var gpsDist = distances[Globals.options.GPSdistance];
 
             var pairs = new List<PairsT>();
             try
@@ -50,7 +50,7 @@ namespace DuplicatePhotoRemover
                     for (var j = i + 1; j < DCT.files.Count; j++)
                     {
                         var dist = DCT.HammingDistance(DCT.hashes[i], DCT.hashes[j]);
-                        if (dist <= dist1)
+                        if (dist <= maxDistance)
                         {
                             // similar
                             if (timeDist != 0)
@@ -59,16 +59,16 @@ namespace DuplicatePhotoRemover
                                 // with anything.
                                 if (DCT.dates[i] == 0 || DCT.dates[j] == 0)
                                     continue;
-                                var dist2 = Math.Abs((int)(DCT.dates[i] - DCT.dates[j]));
-                                if (timeDist < (uint)dist2)
+                                var seconds = Math.Abs((int)(DCT.dates[i] - DCT.dates[j]));
+                                if (timeDist < (uint)seconds)
                                     continue;
                             }
                             if (gpsDist != 0)
                             {
                                 if (DCT.latitudes[i] > 360 || DCT.longitudes[j] > 360)
                                     continue;
-                                var dis = DCT.Distance2Points(i, j);
-                                if (gpsDist < dis)
+                                var meters = DCT.Distance2Points(i, j);
+                                if (gpsDist < meters)
                                     continue;
                             }
                             // Parallel.For runs its bodies at the same time and List is not
@@ -92,28 +92,28 @@ namespace DuplicatePhotoRemover
             for (var i = 0; i < pairs.Count; i++)
             {
                 var pair = pairs[i];
-                HashSet<int> hash;
+                HashSet<int> group;
                 if (indexGroup.ContainsKey(pair.left))
                 {
-                    hash = indexGroup[pair.left];
+                    group = indexGroup[pair.left];
                     var other = indexGroup.ContainsKey(pair.right) ? indexGroup[pair.right] : new HashSet<int>() { pair.right };
                     foreach (var index in other.ToArray())
                     {
-                        hash.Add(index);
-                        indexGroup[index] = hash;
+                        group.Add(index);
+                        indexGroup[index] = group;
                     }
                     continue;
                 }
                 if (indexGroup.ContainsKey(pair.right))
                 {
-                    hash = indexGroup[pair.right];
-                    hash.Add(pair.left);
-                    indexGroup[pair.left] = hash;
+                    group = indexGroup[pair.right];
+                    group.Add(pair.left);
+                    indexGroup[pair.left] = group;
                     continue;
                 }
-                hash = new HashSet<int>() { pair.left, pair.right };
-                indexGroup[pair.left] = hash;
-                indexGroup[pair.right] = hash;
+                group = new HashSet<int>() { pair.left, pair.right };
+                indexGroup[pair.left] = group;
+                indexGroup[pair.right] = group;
             }
             // HashSet does not override Equals, so Distinct compares references and keeps each
             // shared set once, however many keys point to it.
@@ -121,12 +121,12 @@ namespace DuplicatePhotoRemover
             var k = 1;
             foreach (var indexes in unique)
             {
-                var library = new ObservableCollection<VFile>();
+                var files = new ObservableCollection<VFile>();
                 foreach (var index in indexes)
                 {
-                    library.Add(new VFile(index));
+                    files.Add(new VFile(index));
                 }
-                groupFind.Add(new ListVFile { idGroup = k++, listFile = library });
+                groupFind.Add(new ListVFile { idGroup = k++, listFile = files });
             }
         }
 
@@ -354,7 +354,7 @@ namespace DuplicatePhotoRemover
         private void ButtonAutoMark_Click(object sender, RoutedEventArgs e)
         {
             InitSort();
-            var array = Globals.options.protecteFolders.ToArray();
+            var protectedFolders = Globals.options.protecteFolders.ToArray();
             foreach (var group in groupFind)
             {
                 var files = group.listFile.ToArray();
@@ -376,7 +376,7 @@ namespace DuplicatePhotoRemover
                 for (var i = 1; i < files.Length; i++)
                 {
                     // Files under a protected folder keep whatever mark they already had.
-                    if (array.Any(f => files[i].fileName.StartsWith((string)f)))
+                    if (protectedFolders.Any(f => files[i].fileName.StartsWith((string)f)))
                         continue;
                     files[i].marked = true;
                 }
