@@ -87,7 +87,7 @@ namespace DuplicatePhotoRemover
         {
             // Copied to an array first, because each removal changes SelectedItems while it would
             // still be enumerated.
-            var folders = listBoxProtectedFolders.SelectedItems.Cast<OFile>().Select(it => it).ToArray();
+            var folders = listBoxProtectedFolders.SelectedItems.Cast<OFile>().ToArray();
             foreach (var fold in folders)
             {
                 _ = Globals.options.protecteFolders.Remove(fold);

@@ -28,16 +28,16 @@ namespace DuplicatePhotoRemover {
             buttonStart.IsEnabled = false;
             panelCancel.Visibility = Visibility.Visible;
             cancellation = new CancellationTokenSource();
-            Task wt = null;
+            Task task = null;
             try {
-                wt = Task.Factory.StartNew(() => {
-                    DoIt(cancellation.Token);
+                task = Task.Factory.StartNew(() => {
+                    Search(cancellation.Token);
                 }, cancellation.Token);
-                await wt;
+                await task;
             } catch (Exception err) {
-                // The task is cancelled when the token fires before it starts, or when DoIt throws
+                // The task is cancelled when the token fires before it starts, or when Search throws
                 // OperationCanceledException for this token.
-                if (wt.IsCanceled) {
+                if (task.IsCanceled) {
                     Globals.Report("Cancel");
                     iscancel = true;
                 } else {
@@ -57,8 +57,8 @@ namespace DuplicatePhotoRemover {
             if (iscancel) {
                 DCT.Clear();
             } else {
-                var mwin= (MainWindow)Window.GetWindow(this);
-                mwin.frameMain.Content = (new PageResult());
+                var mainWindow = (MainWindow)Window.GetWindow(this);
+                mainWindow.frameMain.Content = (new PageResult());
             }
         }
         private void ProgressShow(object sender, EventArgs e) {
@@ -77,15 +77,15 @@ namespace DuplicatePhotoRemover {
         /// Runs on a pool thread, so every touch of the progress bar goes through the page's
         /// Dispatcher.
         /// </summary>
-        void DoIt(CancellationToken token) {
+        void Search(CancellationToken token) {
             Stopwatch sw = new Stopwatch();
-            var alist = new List<string>();
+            var folders = new List<string>();
             DCT.files.Clear();
             // Folders are collected for expansion; plain files go straight into DCT.files.
             foreach (var finf in lFiles.Distinct()) {
                 var fi = new FileInfo(finf.filename);
                 if (fi.Attributes.HasFlag(FileAttributes.Directory)) {
-                    alist.Add(fi.FullName);
+                    folders.Add(fi.FullName);
                 } else {
                     DCT.files.Add(fi.FullName);
                 }
@@ -94,7 +94,7 @@ namespace DuplicatePhotoRemover {
             this.Dispatcher.Invoke(() => { progressBarSearch.IsIndeterminate = true; });
             // The enabled extensions are read from options again on each run.
             DCT.extensions = Globals.options.extensions.Where(ext => ext.isUsed).Select(ext => ext.extension).ToArray();
-            DCT.GetAllFilesInFolders(alist, token);
+            DCT.GetAllFilesInFolders(folders, token);
             this.Dispatcher.Invoke(() => {
                 progressBarSearch.IsIndeterminate = false;
                 // The maximum is set only after folders are expanded, because the total file count
@@ -182,7 +182,7 @@ namespace DuplicatePhotoRemover {
         private void DeleteCommandHandler(object sender, ExecutedRoutedEventArgs e) {
             // Copy the selection first, because removing items from lFiles changes SelectedItems
             // while it is being enumerated.
-            var arr = listFiles.SelectedItems.Cast<FileItem>().Select(it => it).ToArray();
+            var arr = listFiles.SelectedItems.Cast<FileItem>().ToArray();
             foreach (var item in arr) {
                 lFiles.Remove(item);
             }

@@ -30,7 +30,7 @@ namespace DuplicatePhotoRemover.Tests
         }
 
         /// <summary>
-        /// Searches the folder as pageMain.DoIt does. With stop, the search is stopped as
+        /// Searches the folder as pageMain.Search does. With stop, the search is stopped as
         /// ButtonStop_Click does once the folder has been scanned.
         /// </summary>
         private static void Search(string pictures, CancellationTokenSource stop = null)
