@@ -43,7 +43,7 @@ namespace DuplicatePhotoRemover
         /// Builds XAML string resources whose key and text are the same, and puts them on the
         /// clipboard.
         /// </summary>
-        void FHelp1()
+        void CopyMetadataKeysAsResources()
         {
             String[] strs = new string[]{ "ApplicationName",
                 "Author",
@@ -72,7 +72,7 @@ namespace DuplicatePhotoRemover
             Clipboard.SetText(sb.ToString());
 
         }
-        void FHelp()
+        void NumberClipboardLines()
         {
             string txt = System.Windows.Clipboard.GetText();
             StringBuilder buf = new StringBuilder();
