@@ -75,16 +75,16 @@ namespace DuplicatePhotoRemover
         }
         public List<string> AddItems(IEnumerable<string> fnames)
         {
-            var tfiles = Utils.FoldersR(this.Items.Select(it => it.filename), fnames);
+            var merged = Utils.MergePaths(this.Items.Select(it => it.filename), fnames);
             // The list is cleared and refilled only from Item1, so earlier entries appear only if
             // Item1 includes them. Item2 is passed back to the caller.
             this.Clear();
-            foreach (string it in tfiles.Item1)
+            foreach (string it in merged.Item1)
             {
                 this.AddItem(it);
             }
             
-            return tfiles.Item2;
+            return merged.Item2;
         }
 
     }

@@ -10,7 +10,7 @@ namespace DuplicatePhotoRemover
         /// Item1 is the listed paths followed by each added path not listed yet. Item2 is the added
         /// paths that were listed already.
         /// </summary>
-        public static Tuple<List<string>, List<string>> FoldersR(IEnumerable<string> listed, IEnumerable<string> added)
+        public static Tuple<List<string>, List<string>> MergePaths(IEnumerable<string> listed, IEnumerable<string> added)
         {
             var all = listed.ToList();
             var known = new HashSet<string>(all);
