@@ -228,8 +228,7 @@ namespace DuplicatePhotoRemover
             // Scales the plain Euclidean difference in degrees by the constant. A 0.0001 latitude
             // difference alone gives about 11.11. Slots still holding 65535 give very large
             // values.
-            double h = Math.Sqrt(Math.Pow(la1 - la2, 2) + Math.Pow(lo1 - lo2, 2)) / 0.000008998719243599958;
-            return h;
+            return Math.Sqrt(Math.Pow(la1 - la2, 2) + Math.Pow(lo1 - lo2, 2)) / 0.000008998719243599958;
         }
         public static void LoadFromFile(string fname)
         {

@@ -50,8 +50,7 @@ namespace DuplicatePhotoRemover
         {
             // Gives null when the key is missing or its value is not a string. It throws if no
             // dictionary has been merged yet.
-            string res = Application.Current.Resources.MergedDictionaries[0][txt] as string;
-            return res;
+            return Application.Current.Resources.MergedDictionaries[0][txt] as string;
             
         }
     }

@@ -210,8 +210,7 @@ namespace DuplicatePhotoRemover {
         private void SliderTime_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
             // The slider snaps from 0 to 5, so the keys range from "tm0" to "tm5".
             var t = (int)Math.Round(e.NewValue);
-            string s = Globals.GetString("tm" + t.ToString());
-            textBlockTime.Text = s;
+            textBlockTime.Text = Globals.GetString("tm" + t.ToString());
         }
 
         private void ButtonSettings_Click(object sender, RoutedEventArgs e) {
