@@ -426,7 +426,7 @@ namespace DuplicatePhotoRemover
         /// </summary>
         private void ProgressShow(object sender, EventArgs e)
         {
-            this.Dispatcher.Invoke(new Func<double>(() => progressBarDel.Value = delCount));
+            this.Dispatcher.Invoke(() => progressBarDel.Value = delCount);
         }
 
         int delCount;
@@ -500,7 +500,7 @@ namespace DuplicatePhotoRemover
                                     // dispatcher thread.
                                     delCount++;
                                     listDel.Add(fileItem.fileName);
-                                    Dispatcher.Invoke(new Action(() => group.listFile.Remove(fileItem)));
+                                    Dispatcher.Invoke(() => group.listFile.Remove(fileItem));
                                 }
                                 catch (Exception ex)
                                 {
