@@ -35,15 +35,15 @@ namespace DuplicatePhotoRemover {
                 }, cancellation.Token);
                 await task;
             } catch (Exception err) {
-                // The task is cancelled when the token fires before it starts, or when Search throws
-                // OperationCanceledException for this token.
+                // The task is cancelled when the token fires before it starts, or when Search
+                // throws OperationCanceledException for this token.
                 if (task.IsCanceled) {
                     Globals.Report("Cancel");
-                    iscancel = true;
                 } else {
                     Globals.Report(err.ToString());
-                    iscancel = true;
                 }
+                // A failed run ends like a cancelled one.
+                iscancel = true;
             }
             // The Cancel button is hidden only after the source is nulled, and both steps run on
             // the UI thread.
